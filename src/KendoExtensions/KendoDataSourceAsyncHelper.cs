@@ -427,8 +427,8 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
 
             var temp = await queryable.ToDataSourceResultAsyncCancellable(dataSourceRequest, cancellationToken);
 
-            // get our "normal" data 
-            var data = await temp.Data.ToDataSourceResultAsyncCancellable(request, cancellationToken);
+            // get our "normal" data from the page already read, without paging it again
+            var data = await temp.Data.ToDataSourceResultAsyncCancellable(new DataSourceRequest { Groups = request.Groups, Aggregates = request.Aggregates, Sorts = request.Sorts }, cancellationToken);
 
             // preserve our row counts
             data.Total = temp.Total;
