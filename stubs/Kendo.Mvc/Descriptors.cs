@@ -2,6 +2,7 @@
 // of a data source request, written from what this project calls.
 using Kendo.Mvc.Infrastructure.Implementation;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
@@ -54,7 +55,7 @@ namespace Kendo.Mvc
         /// <summary>
         /// The aggregates computed for each group.
         /// </summary>
-        public System.Collections.Generic.ICollection<AggregateFunction> AggregateFunctions { get; } = new System.Collections.Generic.List<AggregateFunction>();
+        public ICollection<AggregateFunction> AggregateFunctions { get; } = new List<AggregateFunction>();
     }
 
     /// <summary>
@@ -86,7 +87,7 @@ namespace Kendo.Mvc
         /// <summary>
         /// The aggregate functions over the member.
         /// </summary>
-        public System.Collections.Generic.ICollection<AggregateFunction> Aggregates { get; } = new System.Collections.Generic.List<AggregateFunction>();
+        public ICollection<AggregateFunction> Aggregates { get; } = new List<AggregateFunction>();
 
         /// <summary>
         /// Reads "Member-function".

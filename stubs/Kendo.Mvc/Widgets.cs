@@ -125,8 +125,8 @@ namespace Kendo.Mvc.UI.Fluent
         /// </summary>
         public string ToHtmlString()
         {
-            return RenderElement(HtmlEncoder.Default.Encode(Id)) + "<script>jQuery(function(){jQuery(" + Quote("#" + Id) + ")." + plugin
-                + "(" + Object(options) + ");});</script>";
+            return RenderElement(HtmlEncoder.Default.Encode(Id)) + "<script>jQuery(function(){jQuery(" + Script.Quote("#" + Id) + ")." + plugin
+                + "(" + Script.Object(options) + ");});</script>";
         }
 
         /// <summary>
@@ -150,7 +150,13 @@ namespace Kendo.Mvc.UI.Fluent
             options[name] = script;
             return (TBuilder)this;
         }
+    }
 
+    /// <summary>
+    /// Writes script literals: a quoted string, and an object from its members.
+    /// </summary>
+    internal static class Script
+    {
         internal static string Quote(string text)
         {
             return JsonSerializer.Serialize(text);
@@ -350,7 +356,7 @@ namespace Kendo.Mvc.UI.Fluent
         /// </summary>
         public AutoCompleteBuilder DataTextField(string field)
         {
-            return Option("dataTextField", Quote(field));
+            return Option("dataTextField", Script.Quote(field));
         }
 
         /// <summary>
@@ -463,8 +469,8 @@ namespace Kendo.Mvc.UI.Fluent
             {
                 members.Add(new("serverFiltering", serverFiltering.Value ? "true" : "false"));
             }
-            members.Add(new("transport", WindowBuilder.Object(new[] { new KeyValuePair<string, string>("read", read.ToScript()) })));
-            return WindowBuilder.Object(members);
+            members.Add(new("transport", Script.Object(new[] { new KeyValuePair<string, string>("read", read.ToScript()) })));
+            return Script.Object(members);
         }
     }
 
@@ -491,7 +497,7 @@ namespace Kendo.Mvc.UI.Fluent
         public CrudOperationBuilder Action(string actionName, string controllerName)
         {
             var urls = helper.ViewContext.HttpContext.RequestServices.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(helper.ViewContext);
-            members["url"] = WindowBuilder.Quote(urls.Action(actionName, controllerName));
+            members["url"] = Script.Quote(urls.Action(actionName, controllerName));
             return this;
         }
 
@@ -509,13 +515,13 @@ namespace Kendo.Mvc.UI.Fluent
         /// </summary>
         public CrudOperationBuilder Type(HttpVerbs verb)
         {
-            members["type"] = WindowBuilder.Quote(verb.ToString().ToUpperInvariant());
+            members["type"] = Script.Quote(verb.ToString().ToUpperInvariant());
             return this;
         }
 
         internal string ToScript()
         {
-            return WindowBuilder.Object(members);
+            return Script.Object(members);
         }
     }
 }
