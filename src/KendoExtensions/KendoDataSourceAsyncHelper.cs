@@ -430,8 +430,9 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
             // get our "normal" data from the page already read, without paging it again
             var data = await temp.Data.ToDataSourceResultAsyncCancellable(new DataSourceRequest { Groups = request.Groups, Aggregates = request.Aggregates, Sorts = request.Sorts }, cancellationToken);
 
-            // preserve our row counts
+            // preserve our row counts and the aggregates over all filtered rows
             data.Total = temp.Total;
+            data.AggregateResults = temp.AggregateResults;
 
             return data;
         }

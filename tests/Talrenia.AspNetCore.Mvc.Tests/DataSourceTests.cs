@@ -200,6 +200,7 @@ namespace Talrenia.AspNetCore.Mvc.Tests
             Assert.Equal("Oslo", oslo.Key);
             Assert.Equal(new[] { 3, 4 }, oslo.Items.Cast<Row>().Select(row => row.Id));
             Assert.Equal(5, result.Total);
+            Assert.Equal(177, Assert.Single(result.AggregateResults).Value);
         }
 
         [Fact]
