@@ -24,7 +24,7 @@ namespace Example.Controllers
         /// </summary>
         public IActionResult Index()
         {
-            return View(new Person { Name = "Ann" });
+            return View(new Person { Id = 1, Name = "Ann" });
         }
 
         /// <summary>
@@ -34,6 +34,15 @@ namespace Example.Controllers
         {
             var result = await People.ToDataSourceResultAsyncCancellable(request.ToDataSourceRequest(), cancellationToken);
             return Json(new WebApiDataSourceResult<Person>(result));
+        }
+
+        /// <summary>
+        /// The record that the search box's open-record button opens.
+        /// </summary>
+        public IActionResult Edit(int id)
+        {
+            var person = People.FirstOrDefault(person => person.Id == id);
+            return person == null ? NotFound() : Json(person);
         }
 
         /// <summary>

@@ -3,7 +3,10 @@ using Kendo.Mvc.Infrastructure;
 using Kendo.Mvc.UI;
 using Kendo.Mvc.UI.Fluent;
 using Microsoft.AspNetCore.Html;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Collections.Generic;
 using System.Collections;
@@ -295,6 +298,7 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
             var btnSearchClickHandler = "btn" + modelProperty + "Click";
             var btnSearchID = "btn" + modelProperty;
             var btnGotoClickHandler = "btn" + modelProperty + "GotoClick";
+            var editUrl = helper.ViewContext.HttpContext.RequestServices.GetRequiredService<IUrlHelperFactory>().GetUrlHelper(helper.ViewContext).Action("Edit", editActionController);
             var orgTxt = helper.Kendo().AutoComplete().Name(txtSearchID).Value(helper.Value(modelProperty)).DataTextField(dataTextField).DataSource(
                    d =>
                    {
@@ -317,7 +321,7 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
             }
             regularScript += "}\r\nfunction " + selectEvent + "(e) { if (e.item == null) return;\r\nvar dataRecord = this.dataItem(e.item.index());\r\n$(\"#" + modelProperty + "\").val(dataRecord." + dataTextField + ");\r\n" + (selectEventHandler != null ? (selectEventHandler + "(e);\r\n") : "") + "}\r\nfunction " + searchKeyUp + "(e) { if (e.keyCode === 13){ event.preventDefault();\r\n" + changeEvent + "(e);\r\n}}\r\nfunction " + btnSearchClickHandler + "() {$(\"#" + searchWindow + "\").data(\"kendoWindow\").open();\r\n" +
             "gridVirtualReloadAll($(\"#" + searchWindow + "\"));\r\n$(\"#" + searchWindow + "\").data(\"kendoWindow\").center();\r\n}\r\n" +
-            "function " + btnGotoClickHandler + "() {parent.window.open(Url.Action(\"Edit\", \"" + editActionController + "\") + \"/\" + $(\"#" + editIDField + "\").val(), '_blank');\r\n}\r\n</script>";
+            "function " + btnGotoClickHandler + "() {parent.window.open(\"" + editUrl + "\" + \"/\" + $(\"#" + editIDField + "\").val(), '_blank');\r\n}\r\n</script>";
             textField = regularScript + textField;
 
             return new HtmlString(textField);

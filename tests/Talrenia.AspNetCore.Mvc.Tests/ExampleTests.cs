@@ -58,7 +58,7 @@ namespace Talrenia.AspNetCore.Mvc.Tests
             var page = await client.GetStringAsync("/");
 
             Assert.Contains("read:{url:\"/People/Search\",data:ManagerFieldData,type:\"POST\"}", page);
-            Assert.Contains("function btnManagerGotoClick() {parent.window.open(Url.Action(\"Edit\", \"People\") + \"/\" + $(\"#Id\").val(), '_blank');", page);
+            Assert.Contains("function btnManagerGotoClick() {parent.window.open(\"/People/Edit\" + \"/\" + $(\"#Id\").val(), '_blank');", page);
         }
 
         [Fact]
