@@ -62,7 +62,7 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
         {
             // A plain IEnumerable runs through LINQ-to-Objects. Only queryables from an async
             // provider take the asynchronous path in ExecuteAsyncCancellable.
-            return await ((IQueryable)enumerable.AsQueryable()).ToDataSourceResultAsyncCancellable(request, cancellationToken);
+            return await enumerable.AsQueryable().ToDataSourceResultAsyncCancellable(request, cancellationToken);
         }
 
         /// <summary>
