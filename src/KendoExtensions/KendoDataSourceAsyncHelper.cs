@@ -152,16 +152,8 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
 
             if (aggregates.Any() && !includeSubGroupCount)
             {
-                var baseQuery = preFilteredQuery;
-
-                var baseFilterQuery = baseQuery;
-                if (filters.Any())
-                {
-                    baseFilterQuery = baseQuery.Where(filters);
-                }
-
                 // Aggregates are computed over the whole filtered set, not just the current page.
-                dataSourceResult.AggregateResults = baseFilterQuery.Aggregate(aggregates.SelectMany(a => a.Aggregates));
+                dataSourceResult.AggregateResults = preFilteredQuery.Aggregate(aggregates.SelectMany(a => a.Aggregates));
 
                 if (groups.Any() && aggregates.Any())
                 {
@@ -175,8 +167,7 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
             // that case it is set later from the number of groups.
             if (groupPaging && !(request.Groups != null && request.Groups.Any()) || !groupPaging)
             {
-                var countingDataQuery = preFilteredQuery;
-                dataSourceResult.Total = countingDataQuery.Count();
+                dataSourceResult.Total = preFilteredQuery.Count();
             }
 
             // Entity Framework requires an ordering before Skip/Take. When no sort is given, the
